@@ -147,7 +147,7 @@ namespace TorleTo
                 results = handOff.Run(argPluginTask.Files.ToList(), catalogPath, (done, total) => argProgress(done, total,
                         PluginText.Format("progress", "Editing in Radiant Photo ({0} of {1})", done, total)),
                     Suffix(argPluginTask),
-                    reopenPrevious: Reopen(argPluginTask));
+                    reopen: Reopen(argPluginTask));
             }
             catch (HandOffException ex)
             {
@@ -208,8 +208,8 @@ namespace TorleTo
                 Directory.CreateDirectory(folder);
                 rendered = MakeHandOff().Run(argPluginTask.Files.ToList(), folder, (done, total) => argProgress(done, total,
                         PluginText.Format("publishProgress", "Rendering in Radiant Photo ({0} of {1})", done, total)),
-                    writeBack: true,
-                    nameSuffix: Suffix(argPluginTask));
+                    publish: true,
+                    suffix: Suffix(argPluginTask));
             }
             catch (HandOffException ex)
             {
