@@ -13,14 +13,14 @@ using PO = PhaseOne.Plugin.ProcessSettings;
 
 namespace TorleTo.Tests
 {
-    // The jobs as Capture One calls them through TorleTo.
-    public class PluginTests : IDisposable
+    // A plug-in over a photo folder of its own, with no stored settings.
+    public abstract class PluginTestBase : IDisposable
     {
-        private const string SettingsKey = @"Software\CymeTor\Radiant Photo\CaptureOnePlugin\";
+        protected const string SettingsKey = @"Software\CymeTor\Radiant Photo\CaptureOnePlugin\";
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "TorleToTests-" + Guid.NewGuid().ToString("N"));
         protected readonly TorleTo Plugin = new TorleTo();
 
-        public PluginTests()
+        protected PluginTestBase()
         {
             Directory.CreateDirectory(Folder);
             ForgetSettings();
@@ -56,7 +56,11 @@ namespace TorleTo.Tests
             task.Environment = new Dictionary<PluginTaskEnvironmentKey, string> { [PluginTaskEnvironmentKey.PathServerCatalog] = Folder };
             return task;
         }
+    }
 
+    // The jobs as Capture One calls them through TorleTo.
+    public class PluginTests : PluginTestBase
+    {
         [Fact]
         public void MenuOffersRawOnlyForRawsAndNothingForAnEmptySelection()
         {
