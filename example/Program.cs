@@ -13,12 +13,17 @@ namespace TorleTo.Example
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
+            var command = args.FirstOrDefault();
+            // The settings command shows and stores the settings of the edit action.
+            var identifier = command == "settings" || command == "edit" ? TorleTo.ActionIdentifier
+                : command == "quick" ? TorleTo.QuickActionIdentifier
+                : command == "raw" ? TorleTo.RawActionIdentifier
+                : command == "publish" ? TorleTo.PublishActionIdentifier : null;
+            if (args.Length < 2 || (identifier == null && command != "menu"))
             {
                 Console.Error.WriteLine("Usage: Example <menu|settings|edit|quick|raw|publish> <catalog folder> <files...> [name=value...]");
                 return 2;
             }
-            var command = args[0];
             var catalog = Path.GetFullPath(args[1]);
             var files = args.Skip(2).Where(a => !a.Contains("=")).Select(Path.GetFullPath).ToList();
             var values = args.Skip(2).Where(a => a.Contains("="))
@@ -33,12 +38,9 @@ namespace TorleTo.Example
             foreach (var item in menu) Console.WriteLine("  " + item.Name + " (" + item.Identifier + ")");
             if (command == "menu") return 0;
 
-            var identifier = command == "settings" || command == "edit" ? TorleTo.ActionIdentifier
-                : command == "quick" ? TorleTo.QuickActionIdentifier
-                : command == "raw" ? TorleTo.RawActionIdentifier
-                : command == "publish" ? TorleTo.PublishActionIdentifier : null;
-            var action = menu.FirstOrDefault(a => a.Identifier == identifier)
-                ?? new PluginAction(command, identifier ?? command);
+            // An action the menu does not offer for this selection is still tried, as a stale
+            // menu in Capture One would.
+            var action = menu.FirstOrDefault(a => a.Identifier == identifier) ?? new PluginAction(command, identifier);
 
             Console.WriteLine("Processing settings:");
             foreach (var setting in plugin.GetProcessingSettingsForAction(action))
