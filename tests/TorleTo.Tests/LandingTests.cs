@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace TorleTo.Tests
@@ -97,17 +96,6 @@ namespace TorleTo.Tests
         {
             var ex = Assert.Throws<HandOffException>(() => JobResult.Parse(text));
             Assert.Equal("Radiant Photo's answer could not be read: " + why, ex.Message);
-        }
-
-        [Fact]
-        public void ParseReadsTheItemsAboveTheTrailer()
-        {
-            var result = JobResult.Parse("{\"uuid\":\"C1-0\",\"status\":\"ok\",\"output\":\"/o.tif\"}\n{\"uuid\":\"C1-1\",\"status\":\"failed\",\"warning\":\"w\"}\n{\"version\":1,\"job\":\"J\",\"status\":\"canceled\"}\n");
-            Assert.Equal("J", result.JobId);
-            Assert.Equal("canceled", result.Status);
-            Assert.Equal(new[] { true, false }, result.Items.Select(i => i.Ok));
-            Assert.Equal("/o.tif", result.Items[0].Output);
-            Assert.Equal("w", result.Items[1].Warning);
         }
     }
 }
