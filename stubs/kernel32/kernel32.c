@@ -63,7 +63,7 @@ int GetVolumePathNameW(const uint16_t *name, uint16_t *volume, int length)
     while (stat(path, &here) != 0) {
         char *slash = strrchr(path, '/');
         if (!slash) return 0;
-        slash[slash == path] = 0;
+        slash[slash == path] = 0; /* a folder just below the root keeps the root */
     }
     while (strcmp(path, "/") != 0) {
         char *slash = strrchr(path, '/');
