@@ -252,8 +252,9 @@ namespace TorleTo {
             try {
                 if (Directory.Exists(destination)
                     && Directory.EnumerateFiles(destination, stem + ".*").Any(
-                        f => string.Equals(Path.GetFileNameWithoutExtension(f), stem, StringComparison.OrdinalIgnoreCase))) {
-                    // The folder holds a file of THIS stem. Yielding to whatever older render of a
+                        f => string.Equals(Path.GetFileNameWithoutExtension(f), stem, StringComparison.OrdinalIgnoreCase)
+                             && Folded(f) != Folded(render))) {
+                    // The folder holds another file of THIS stem. Yielding to whatever older render of a
                     // shorter stem keeps in the same folder would reopen an edit of a photo that has
                     // its own result.
                     return null;

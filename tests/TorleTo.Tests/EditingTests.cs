@@ -92,6 +92,10 @@ namespace TorleTo.Tests
             Edit(TorleTo.ActionIdentifier, new Dictionary<string, object> { ["reopenResults"] = "over" }, result);
             Assert.DoesNotContain("\"reopen\"", jobs[2]);
             Assert.Contains("\"input\":" + HandOff.JsonString(result), jobs[2]);
+
+            // Capture One's render of the result, beside it in the catalog folder.
+            Edit(TorleTo.ActionIdentifier, null, Photo("A-Radiant_1.tif"));
+            Assert.Contains("\"reopen\":" + HandOff.JsonString(result), jobs[3]);
         }
 
         [Fact]

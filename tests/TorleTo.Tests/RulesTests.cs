@@ -52,6 +52,7 @@ namespace TorleTo.Tests
             Assert.Equal("/out", HandOff.PublishFolder(new Dictionary<string, object> { ["publishFolder"] = " /out " }));
             Assert.Equal("/out", HandOff.PublishFolder(new Dictionary<string, object> { ["publishFolder"] = new[] { "/out", "/other" } }));
             Assert.Equal("/out/x y", HandOff.PublishFolder(new Dictionary<string, object> { ["publishFolder"] = "file:///out/x%20y" }));
+            Assert.Equal("/out/50%41", HandOff.PublishFolder(new Dictionary<string, object> { ["publishFolder"] = "/out/50%41" }));
             Assert.Null(HandOff.PublishFolder(new Dictionary<string, object> { ["publishFolder"] = "relative" }));
             Assert.Null(HandOff.PublishFolder(new Dictionary<string, object> { ["publishFolder"] = "  " }));
             Assert.Null(HandOff.PublishFolder(null));

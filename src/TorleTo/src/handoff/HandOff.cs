@@ -162,7 +162,8 @@ namespace TorleTo
             }
             text = text.Trim();
             // A file:// URI is taken as its local path.
-            if (System.Uri.TryCreate(text, System.UriKind.Absolute, out System.Uri asUri)
+            if (text.StartsWith("file:", System.StringComparison.OrdinalIgnoreCase)
+                && System.Uri.TryCreate(text, System.UriKind.Absolute, out System.Uri asUri)
                 && asUri.IsFile)
             {
                 text = asUri.LocalPath;
