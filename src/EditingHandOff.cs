@@ -35,10 +35,6 @@ public sealed class EditingHandOff
     // still awaited in the background.
     public TimeSpan LandLaterLimit { get; set; } = TimeSpan.FromHours(12);
 
-    public EditingHandOff()
-    {
-    }
-
     // The edited files land there once Radiant Photo is done. It is
     // where Capture One looks for them.
     public string ResultsFolder { get; set; }
@@ -441,9 +437,8 @@ public sealed class EditingHandOff
             {
                 // No heartbeat: silence is measured from the first time
                 // it was found missing.
-                var firstMissing = missing ?? now;
-                missing = firstMissing;
-                if (now - firstMissing > HeartbeatMissing)
+                missing = missing ?? now;
+                if (now - missing > HeartbeatMissing)
                 {
                     throw new HandOffException(PluginText.Text("stopped",
                         "Radiant Photo quit before it sent the photos back."));

@@ -148,14 +148,14 @@ namespace TorleTo
         }
 
         // The settings value may be a string, or a list of strings when several were provided.
-        public static string PublishFolder(System.Collections.Generic.IDictionary<string, object> settings)
+        public static string PublishFolder(IDictionary<string, object> settings)
         {
             if (settings == null || !settings.TryGetValue(PublishFolderSetting, out object raw) || raw == null)
             {
                 return null;
             }
             string text = raw as string
-                ?? (raw as System.Collections.Generic.IEnumerable<string>)?.FirstOrDefault();
+                ?? (raw as IEnumerable<string>)?.FirstOrDefault();
             if (string.IsNullOrWhiteSpace(text))
             {
                 return null;
@@ -178,7 +178,7 @@ namespace TorleTo
                 SupportDirName);
         }
 
-        public static string EncodeJob(string jobId, System.Collections.Generic.IEnumerable<JobItem> items, bool quick = false)
+        public static string EncodeJob(string jobId, IEnumerable<JobItem> items, bool quick = false)
         {
             var sb = new StringBuilder();
             sb.Append("{\"version\":").Append(JobVersion.ToString(CultureInfo.InvariantCulture))
@@ -233,7 +233,7 @@ namespace TorleTo
         }
 
         // Writes the job to a .part file, then renames it into place.
-        public static string WriteJob(string jobsFolder, string jobId, System.Collections.Generic.IList<JobItem> items, bool quick = false)
+        public static string WriteJob(string jobsFolder, string jobId, IList<JobItem> items, bool quick = false)
         {
             if (!IsJobId(jobId))
             {
@@ -399,7 +399,7 @@ namespace TorleTo
         }
 
         // The landing name first, then numbered names; a name already ending in -n goes on from n + 1.
-        private static System.Collections.Generic.IEnumerable<string> LandingNames(string landing)
+        private static IEnumerable<string> LandingNames(string landing)
         {
             yield return landing;
             string folder = Path.GetDirectoryName(landing) ?? "";
@@ -514,7 +514,7 @@ namespace TorleTo
         public static List<List<string>> FilesByFolder(IEnumerable<string> files)
         {
             var groups = new List<List<string>>();
-            var index = new System.Collections.Generic.Dictionary<string, List<string>>(System.StringComparer.OrdinalIgnoreCase);
+            var index = new Dictionary<string, List<string>>(System.StringComparer.OrdinalIgnoreCase);
             foreach (string path in files)
             {
                 // Files group by their full folder, NFC-normalised and without a trailing separator.
@@ -543,7 +543,7 @@ namespace TorleTo
         public static ReopenChoice ReopenChoiceOf(object value)
         {
             string raw = value as string
-                ?? (value is System.Collections.Generic.IEnumerable<string> seq ? seq.FirstOrDefault() : null);
+                ?? (value is IEnumerable<string> seq ? seq.FirstOrDefault() : null);
             return raw == StartOverOptionId ? ReopenChoice.StartOver : ReopenChoice.Reopen;
         }
 
@@ -593,13 +593,13 @@ namespace TorleTo
                 throw new HandOffException(PluginText.Format("unreadableResult", "Radiant Photo's answer could not be read: {0}", "the result is empty"));
             }
             var json = new System.Web.Script.Serialization.JavaScriptSerializer();
-            System.Collections.Generic.Dictionary<string, object> Obj(string line)
+            Dictionary<string, object> Obj(string line)
             {
-                try { return (System.Collections.Generic.Dictionary<string, object>)json.DeserializeObject(line); }
+                try { return (Dictionary<string, object>)json.DeserializeObject(line); }
                 catch (System.Exception) { throw new HandOffException(PluginText.Format("unreadableResult", "Radiant Photo's answer could not be read: {0}", "a line is not a JSON object")); }
             }
             var trailer = Obj(lines[lines.Count - 1]);
-            if (!(trailer.TryGetValue("version", out object v) && v is int && (int)v == 1))
+            if (!(trailer.TryGetValue("version", out object v) && v is int version && version == HandOff.JobVersion))
             {
                 throw new HandOffException(PluginText.Format("unreadableResult", "Radiant Photo's answer could not be read: {0}", "another version"));
             }

@@ -90,7 +90,7 @@ namespace TorleTo {
 		/// own tables, Norwegian goes to "nb", and a language without a table gives null.
 		/// </summary>
 		public static string LanguageOf(CultureInfo culture) {
-			string name = ((culture != null) ? culture.Name : null) ?? "";
+			string name = culture?.Name ?? "";
 			string normalized = name.ToLowerInvariant();
 			if(normalized.Length == 0)
 				return null;

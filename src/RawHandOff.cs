@@ -32,7 +32,7 @@ namespace TorleTo
         public string[] Run(IEnumerable<string> originals, string suffix,
             Func<bool> isCanceled = null)
         {
-            Func<bool> canceled = isCanceled ?? new Func<bool>(() => false);
+            isCanceled = isCanceled ?? (() => false);
             List<string> raws = RawRoute.Raws(originals, Exists);
             if (raws.Count == 0) throw new HandOffException(RawRoute.NoRawsText());
 
@@ -91,7 +91,7 @@ namespace TorleTo
                 bool canceledRun = false;
                 while (RawRoute.Answer(ReadOrNull(answer)) == null)
                 {
-                    if (canceled()) { canceledRun = true; break; }
+                    if (isCanceled()) { canceledRun = true; break; }
                     if (Now() - opened >= LaunchGrace && IsRunning(status.App) == false) break;
                     Sleep(PollInterval);
                 }

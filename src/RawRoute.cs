@@ -180,9 +180,7 @@ namespace TorleTo
             Func<string, IEnumerable<string>> files = null)
         {
             var result = new List<string>();
-            List<string> list = (renders != null) ? renders.ToList() : null;
-            if (list == null) list = new List<string>();
-            List<string> asked = list;
+            List<string> asked = renders != null ? renders.ToList() : new List<string>();
             if (asked.Count == 0) return result;
             files = files ?? ListFiles;
             List<string> folder = string.IsNullOrEmpty(destination)

@@ -68,9 +68,8 @@ namespace TorleTo {
         public string EntryFolder(string result) {
             using (SHA256 sha = SHA256.Create()) {
                 string hex = string.Concat(
-                    System.Linq.Enumerable.Select(
-                        sha.ComputeHash(Encoding.UTF8.GetBytes(Folded(result))),
-                        b => b.ToString("x2", CultureInfo.InvariantCulture)));
+                    sha.ComputeHash(Encoding.UTF8.GetBytes(Folded(result)))
+                        .Select(b => b.ToString("x2", CultureInfo.InvariantCulture)));
                 return Path.Combine(this.Folder, hex.Substring(0, 40));
             }
         }

@@ -81,7 +81,7 @@ namespace TorleTo
         // on this machine.
         private static IDictionary<string, object> TaskSettings(PluginTask task)
         {
-            var settings = (IDictionary<string, object>)task.Settings ?? new Dictionary<string, object>();
+            var settings = task.Settings ?? new Dictionary<string, object>();
             if (settings.ContainsKey("nameSuffix") || settings.ContainsKey("publishFolder") || settings.ContainsKey("reopenResults")) return settings;
             var stored = new Dictionary<string, object>();
             try
@@ -116,18 +116,17 @@ namespace TorleTo
         public IEnumerable<FileHandlingPluginTask> GetTasks(PluginAction argPluginAction, IEnumerable<string> argFiles)
         {
             var files = argFiles != null ? argFiles.ToList() : new List<string>();
-            var unique = files;
-            if (unique.Count == 0) return new FileHandlingPluginTask[] { };
+            if (files.Count == 0) return new FileHandlingPluginTask[] { };
             // Publishing renders the batch in one engine run, so it is one task.
             if (argPluginAction?.Identifier == PublishActionIdentifier)
-                return new[] { new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, unique) };
+                return new[] { new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, files) };
             // RAW is one task like publishing.
-            if (IsRaw(argPluginAction)) return new[] { new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, unique) };
+            if (IsRaw(argPluginAction)) return new[] { new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, files) };
             if (!IsOurs(argPluginAction)) return new FileHandlingPluginTask[] { };
 
             // One task per folder, so a multi-folder selection opens one Radiant
             // window per folder rather than piling everything into the first.
-            return HandOff.FilesByFolder(unique)
+            return HandOff.FilesByFolder(files)
                 .Select(group => new FileHandlingPluginTask(Guid.NewGuid(), argPluginAction, group))
                 .ToList();
         }
@@ -290,7 +289,7 @@ namespace TorleTo
         {
             object stored = null;
             values?.TryGetValue("publishFolder", out stored);
-            return (stored as string) != null ? new[] { (string)stored } : stored as IEnumerable<string>;
+            return stored is string text ? new[] { text } : stored as IEnumerable<string>;
         }
 
         public ValidationResult ValidateSettings(PluginAction argAction, IDictionary<string, object> argSettings)
