@@ -59,7 +59,7 @@ public sealed class EditingHandOff
     // one file would reuse, or that cannot be copied, is not used.
     public string[] Run(
         IList<string> files, string destination,
-        Func<int, int, bool> progress, string suffix = "-Radiant",
+        Func<int, int, bool> progress, string suffix = HandOff.OutputSuffix,
         bool publish = false, ReopenChoice reopen = ReopenChoice.Reopen)
     {
         if (files == null || files.Count == 0)
@@ -324,7 +324,7 @@ public sealed class EditingHandOff
             if (sent.Length == 0 && result.Status != "canceled")
             {
                 var cause = result.Items.FirstOrDefault(i => !i.Ok)?.Warning
-                    ?? "no photo came back";
+                    ?? PluginText.NoPhotoCameBack;
                 throw new HandOffException(PluginText.Format("nothingReturned",
                     "Radiant Photo sent no photos back: {0}",
                     PluginText.Reason(cause)));

@@ -239,8 +239,8 @@ namespace TorleTo
             {
                 object reopen = null;
                 argCurrentValues?.TryGetValue("reopenResults", out reopen);
-                var previous = new ListOption("reopen", PluginText.Text("reopenOption", "Reopen Previous Settings"));
-                var startOver = new ListOption("over", PluginText.Text("startOverOption", "Start Over"));// Reopen By Default: editing a Radiant Photo result starts from its own edit unless Start Over is
+                var previous = new ListOption(HandOff.ReopenOptionId, PluginText.Text("reopenOption", "Reopen Previous Settings"));
+                var startOver = new ListOption(HandOff.StartOverOptionId, PluginText.Text("startOverOption", "Start Over"));// Reopen By Default: editing a Radiant Photo result starts from its own edit unless Start Over is
                 var reopenResults = new ListItem("reopenResults", string.Empty, new[] { previous, startOver })// picked.
                 {
                     Value = HandOff.ReopenChoiceOf(OptionId(reopen)) == ReopenChoice.StartOver ? startOver : previous,
@@ -340,7 +340,7 @@ namespace TorleTo
             string exe;
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                 .OpenSubKey(@"SOFTWARE\CymeTor\Radiant Photo"))
-                exe = key?.GetValue("exePath") as string;
+                exe = key?.GetValue(HandOff.ExePathValue) as string;
             if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
                 throw new HandOffException(PluginText.Text("notInstalledPc", "Radiant Photo is not installed on this computer. Install Radiant Photo, then try again."));
             exe = HandOff.HostBeside(exe, File.Exists) ?? exe;// Prefer the host beside the recorded executable; an install without it keeps the recorded one.
