@@ -214,7 +214,8 @@ namespace TorleTo
             {
                 throw new PluginException(ex.Message);
             }
-            if (rendered.Length == 0) throw new PluginOperationCancelled();// Nothing came back before Radiant Photo closed; do not report a render that did not happen.
+            // Nothing came back before Radiant Photo closed; do not report a render that did not happen.
+            if (rendered.Length == 0) throw new PluginOperationCancelled();
 
             return new PluginActionPublishResult(new Uri(folder),
                 PluginText.Format("published", "Photos rendered by Radiant Photo: {0}", rendered.Length));
@@ -240,8 +241,9 @@ namespace TorleTo
                 object reopen = null;
                 argCurrentValues?.TryGetValue("reopenResults", out reopen);
                 var previous = new ListOption(HandOff.ReopenOptionId, PluginText.Text("reopenOption", "Reopen Previous Settings"));
-                var startOver = new ListOption(HandOff.StartOverOptionId, PluginText.Text("startOverOption", "Start Over"));// Reopen By Default: editing a Radiant Photo result starts from its own edit unless Start Over is
-                var reopenResults = new ListItem("reopenResults", string.Empty, new[] { previous, startOver })// picked.
+                var startOver = new ListOption(HandOff.StartOverOptionId, PluginText.Text("startOverOption", "Start Over"));
+                // Editing a Radiant Photo result starts from its own edit unless Start Over is picked.
+                var reopenResults = new ListItem("reopenResults", string.Empty, new[] { previous, startOver })
                 {
                     Value = HandOff.ReopenChoiceOf(OptionId(reopen)) == ReopenChoice.StartOver ? startOver : previous,
                     InformativeText = PluginText.Text("reopenInfo",
@@ -280,7 +282,8 @@ namespace TorleTo
 
         public bool UpdateSettings(PluginAction argAction, IDictionary<string, object> argCurrentValues, string argUpdatedKey, object argUpdatedValue)
         {
-            return false;// Nothing here reacts to individual changes.
+            // Nothing here reacts to individual changes.
+            return false;
         }
 
         // A stored folder may come back as a single string or a one-item list,
@@ -319,7 +322,7 @@ namespace TorleTo
                 ["tiffCompression"] = PO.COProcessTiffCompression.None,
                 ["outputProfile"] = "Adobe RGB (1998).icm",
                 ["exportCropMethod"] = PO.COPublishCropMethod.Crop,
-                ["sharpeningOutputControl"] = PO.COProcessSharpeningControl.Off,// Sharpening off.
+                ["sharpeningOutputControl"] = PO.COProcessSharpeningControl.Off,
                 // Metadata is carried onto the delivered file.
                 ["includeKeywordsMetadata"] = PO.COProcessMetadataIncludeKeywords.IncludeKeywords,
                 ["includeRatingMetadata"] = true,
@@ -343,7 +346,8 @@ namespace TorleTo
                 exe = key?.GetValue(HandOff.ExePathValue) as string;
             if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
                 throw new HandOffException(PluginText.Text("notInstalledPc", "Radiant Photo is not installed on this computer. Install Radiant Photo, then try again."));
-            exe = HandOff.HostBeside(exe, File.Exists) ?? exe;// Prefer the host beside the recorded executable; an install without it keeps the recorded one.
+            // Prefer the host beside the recorded executable; an install without it keeps the recorded one.
+            exe = HandOff.HostBeside(exe, File.Exists) ?? exe;
             var psi = new ProcessStartInfo(exe, "\"" + jobFile + "\"") { UseShellExecute = false };
             using (var _ = Process.Start(psi)) { }
         }
