@@ -257,13 +257,13 @@ public sealed class EditingHandOff
                 }).ToList();
             var count = delivered.Count;
             // Every landing is prepared before any is made.
-            var stepped = new PreparedRender[count];
+            var renders = new PreparedRender[count];
             var prepared = new string[count];
             var failures = new string[count];
             for (var n = 0; n < count; n++)
             {
                 if (store != null)
-                    stepped[n] = store.Prepare(delivered[n].item.Input);
+                    renders[n] = store.Prepare(delivered[n].item.Input);
                 if (landings != null)
                 {
                     try
@@ -306,10 +306,10 @@ public sealed class EditingHandOff
                 if (links[n] != null)
                 {
                     if (store != null)
-                        store.Commit(stepped[n], links[n]);
+                        store.Commit(renders[n], links[n]);
                     continue;
                 }
-                if (store != null) store.Discard(stepped[n]);
+                if (store != null) store.Discard(renders[n]);
                 if (failures[n] == null) continue;
                 var kept = HandOff.KeepUnlanded(delivered[n].item.Output);
                 miss = miss ?? failures[n] + " (" + kept + ")";

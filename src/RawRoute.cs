@@ -183,12 +183,12 @@ namespace TorleTo
             List<string> asked = renders != null ? renders.ToList() : new List<string>();
             if (asked.Count == 0) return result;
             files = files ?? ListFiles;
-            List<string> folder = string.IsNullOrEmpty(destination)
+            List<string> folderRaws = string.IsNullOrEmpty(destination)
                 ? new List<string>() : files(destination).Where(IsRaw).ToList();
             foreach (string render in asked)
             {
                 string stem = StemKey(render);
-                List<string> exact = folder.Where(r => StemKey(r) == stem).ToList();
+                List<string> exact = folderRaws.Where(r => StemKey(r) == stem).ToList();
                 if (exact.Count == 1)
                     result.Add(exact[0]);
                 else if (exact.Count > 1 || stem.Length == 0)
@@ -196,7 +196,7 @@ namespace TorleTo
                 else
                 {
                     // A render named after its original plus something more.
-                    List<string> prefixed = folder.Where(
+                    List<string> prefixed = folderRaws.Where(
                         r => StemKey(r).Length > 0 && stem.StartsWith(StemKey(r), StringComparison.Ordinal)).ToList();
                     result.Add(prefixed.Count == 1 ? prefixed[0] : null);
                 }

@@ -225,7 +225,7 @@ namespace TorleTo
         {
             object suffix = null;
             argCurrentValues?.TryGetValue("nameSuffix", out suffix);
-            var hidden = new List<Element>();
+            var elements = new List<Element>();
             var text = new TextItem("nameSuffix", string.Empty)
             {
                 Value = HandOff.NameSuffix(suffix),
@@ -233,7 +233,7 @@ namespace TorleTo
                     ? PluginText.Text("rawNameSuffixInfo", "Added to the RAW's name for the file Radiant Raw returns, as in IMG_0001-Radiant.")
                     : PluginText.Text("nameSuffixInfo", "Added to the photo's name for the file Radiant Photo returns, as in IMG_0001-Radiant.")
             };
-            hidden.AddRange(Titled(text, PluginText.Text("nameSuffixTitle", "Name suffix")));
+            elements.AddRange(Titled(text, PluginText.Text("nameSuffixTitle", "Name suffix")));
 
             // Only the editing actions offer the reopen choice.
             if (IsOurs(argAction))
@@ -249,7 +249,7 @@ namespace TorleTo
                     InformativeText = PluginText.Text("reopenInfo",
                         "Reopen Previous Settings edits the photo the result was made from again, starting from that edit. Start Over edits the result as it is now, as a new edit.")
                 };
-                hidden.AddRange(Titled(reopenResults, PluginText.Text("reopenTitle", "Editing a Radiant Photo result")));
+                elements.AddRange(Titled(reopenResults, PluginText.Text("reopenTitle", "Editing a Radiant Photo result")));
             }
 
             if (argAction?.Identifier == PublishActionIdentifier)
@@ -264,12 +264,12 @@ namespace TorleTo
                     Placeholder = DefaultPublishFolder(),
                     InformativeText = PluginText.Text("publishFolderInfo", "Where Radiant Photo writes the rendered files.")
                 };
-                hidden.AddRange(Titled(folder, PluginText.Text("publishFolderTitle", "Folder")));
+                elements.AddRange(Titled(folder, PluginText.Text("publishFolderTitle", "Folder")));
             }
 
             return new[] { new ElementsGroup((argAction?.Identifier ?? ActionIdentifier) + ".settings",
                 argAction?.Identifier == QuickActionIdentifier ? QuickActionName
-                    : (IsRaw(argAction) ? RawActionName : ActionName), hidden.ToArray()) };
+                    : (IsRaw(argAction) ? RawActionName : ActionName), elements.ToArray()) };
         }
 
         // Every value control is preceded by a labelled item whose id is the
