@@ -341,8 +341,8 @@ namespace TorleTo
         private static void LaunchRadiant(string jobFile)
         {
             string exe;
-            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                .OpenSubKey(@"SOFTWARE\CymeTor\Radiant Photo"))
+            using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var key = machine.OpenSubKey(@"SOFTWARE\CymeTor\Radiant Photo"))
                 exe = key?.GetValue(HandOff.ExePathValue) as string;
             if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
                 throw new HandOffException(PluginText.Text("notInstalledPc", "Radiant Photo is not installed on this computer. Install Radiant Photo, then try again."));
